@@ -97,3 +97,11 @@ public sealed class UserVip
     [JsonConverter(typeof(FlexibleStringConverter))] public string ExamBankId { get; set; } = "";
     public long ExpireTime { get; set; }
 }
+
+public sealed record GetQuestionsRequest(string ExamBankId, string MenuId, int QuestionCount, int QuestionType);
+
+public sealed record GetRealExamRequest(string ExamBankId, string ExamId);
+
+public sealed record VipListRequest;
+
+public sealed record ExamLogDetailRequest(string Id);

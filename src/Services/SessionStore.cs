@@ -77,7 +77,13 @@ public sealed class SessionStore
         if (!double.IsFinite(value) || value <= 0) return NeutralUiScale;
         return System.Math.Clamp(System.Math.Round(value / 0.05) * 0.05, MinimumUiScale, MaximumUiScale);
     }
-    public string ApiBaseUrl => CurrentEnvironment == "test" ? "https://apitest.service.example" : "https://api.service.example";
+    /// <summary>
+    /// IXMEVEL_API_BASE_URL, when set, points the app at another service, such as the stand-in in
+    /// stubs/ApiServer.
+    /// </summary>
+    public string ApiBaseUrl => System.Environment.GetEnvironmentVariable("IXMEVEL_API_BASE_URL") is { Length: > 0 } url
+        ? url
+        : CurrentEnvironment == "test" ? "https://apitest.service.example" : "https://api.service.example";
     public string CurrentEnvironment => "online";
     public bool CanSwitchEnvironment => false;
 

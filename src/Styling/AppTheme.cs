@@ -29,6 +29,14 @@ public static class AppTheme
     public static string HtmlBorderColor { get; private set; } = "rgba(34, 42, 58, 0.16)";
     public static string HtmlCodeBackgroundColor { get; private set; } = "#F8F9FA";
 
+    /// <summary>
+    /// Resource keys that Apply sets and code reads back through Brush.
+    /// </summary>
+    public const string TitleBrush = nameof(TitleBrush), ReportRedBrush = nameof(ReportRedBrush),
+        ReportAnswerGreenBrush = nameof(ReportAnswerGreenBrush), ReportNeutralBackgroundBrush = nameof(ReportNeutralBackgroundBrush),
+        AnswerStatusBackgroundBrush = nameof(AnswerStatusBackgroundBrush), AnswerStatusBorderBrush = nameof(AnswerStatusBorderBrush),
+        AnswerStatusForegroundBrush = nameof(AnswerStatusForegroundBrush);
+
     public static bool IsTransparent { get; private set; }
     public static bool IsHome { get; private set; }
 

@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using IxmeVel.Windows.AppFlow;
 using IxmeVel.Windows.Models;
 using IxmeVel.Windows.Services;
-using IxmeVel.Windows.Theming;
 using IxmeVel.Windows.Windowing;
 
 namespace IxmeVel.Windows.Views;
@@ -121,6 +120,11 @@ public partial class HomeView : UserControl, IStudyThemeAware
     private void OnOpenPracticeHistoryClick(object sender, RoutedEventArgs eventArgs)
     {
         _controller.ShowHistory(CurrentBank);
+    }
+
+    private void OnOpenCollectionsClick(object sender, MouseButtonEventArgs eventArgs)
+    {
+        _controller.ShowCollections(CurrentBank);
     }
 
     private async Task RefreshExamBanksAndMenusAsync(bool clearMenus = false)

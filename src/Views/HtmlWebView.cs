@@ -10,10 +10,10 @@ namespace IxmeVel.Windows.Views
     using System.Windows.Input;
     using DrawingColor = System.Drawing.Color;
     using Media = System.Windows.Media;
-    using Controls = System.Windows.Controls;
+    using WpfControls = System.Windows.Controls;
     using Windows = System.Windows;
 
-    public sealed class HtmlWebView : Controls.Grid, IDisposable
+    public sealed class HtmlWebView : WpfControls.Grid, IDisposable
     {
         private static readonly bool IsWindows10 = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0) &&
             !OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000, 0);
@@ -161,7 +161,7 @@ namespace IxmeVel.Windows.Views
             catch (Exception exception)
             {
                 Children.Clear();
-                Children.Add(new Controls.TextBlock
+                Children.Add(new WpfControls.TextBlock
                 {
                     Text = "HTML 内容加载失败：" + exception.Message,
                     Foreground = Media.Brushes.IndianRed,
@@ -233,7 +233,7 @@ namespace IxmeVel.Windows.Views
         private void OnPreviewMouseWheel(object sender, MouseWheelEventArgs eventArgs)
         {
             // WebView2 consumes wheel input, so hosting controls must forward it to the nearest panel.
-            var scrollViewer = FindAncestor<Controls.ScrollViewer>(this);
+            var scrollViewer = FindAncestor<WpfControls.ScrollViewer>(this);
             if (scrollViewer == null)
             {
                 return;

@@ -80,8 +80,7 @@ public partial class LoginView : UserControl
                 "/user/sendVerifyCode",
                 new { mobile = PhoneTextBox.Text },
                 _controller.SessionStore.CurrentExamBankId,
-                includeAuth: false,
-                usePublicHost: true);
+                requiresToken: false);
             if (success)
             {
                 MessageText.Foreground = System.Windows.Media.Brushes.SeaGreen;
@@ -124,8 +123,7 @@ public partial class LoginView : UserControl
                 "/user/loginByVerifyCode",
                 new { mobile = PhoneTextBox.Text, verifyCode = CodeTextBox.Text },
                 _controller.SessionStore.CurrentExamBankId,
-                includeAuth: false,
-                usePublicHost: true);
+                requiresToken: false);
 
             _controller.SessionStore.Data.Mobile = response.Mobile;
             _controller.SessionStore.Data.Token = response.Token;

@@ -1,8 +1,6 @@
 using IxmeVel.Windows.AppFlow;
-using IxmeVel.Windows.Dialogs;
 using IxmeVel.Windows.Models;
 using IxmeVel.Windows.Styling;
-using IxmeVel.Windows.Utilities;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

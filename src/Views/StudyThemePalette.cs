@@ -5,11 +5,6 @@ using IxmeVel.Windows.Services;
 
 namespace IxmeVel.Windows.Views;
 
-public interface IStudyThemeAware
-{
-    void OnStudyThemeChanged();
-}
-
 /// <summary>
 /// Dims a background element everywhere except a rounded hole where the dialog sits.
 /// </summary>

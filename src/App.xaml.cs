@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace IxmeVel.Windows;
+
+public partial class App : Application
+{
+}
