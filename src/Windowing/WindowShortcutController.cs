@@ -12,6 +12,7 @@ public sealed class WindowShortcutController : IDisposable
 {
     private const int HotKeyId = 1;
     private const uint ModifierNoRepeat = 0x4000;
+    private const string TakenError = "该组合键已被其他程序占用，请换一个";
     private readonly nint _handle;
     private readonly SessionStore _store;
     private readonly Action _toggle;
@@ -23,7 +24,7 @@ public sealed class WindowShortcutController : IDisposable
         _store = store;
         _toggle = toggle;
         _registered = Register(Current);
-        if (!_registered) Error = "窗口快捷键已被其他程序占用，请换一个组合键";
+        if (!_registered) Error = TakenError;
     }
 
     public bool IsRecording { get; set; }
@@ -47,7 +48,7 @@ public sealed class WindowShortcutController : IDisposable
         if (!Register(shortcut))
         {
             _registered = Register(Current);
-            Error = "该组合键已被其他程序占用，请换一个";
+            Error = TakenError;
             return false;
         }
 

@@ -316,5 +316,5 @@ record Call(JsonObject Body, User User, string HeaderBank)
         : "";
     public string S(string name) => Text(Body[name]);
     public int I(string name, int fallback) => int.TryParse(S(name), out var n) ? n : fallback;
-    public bool B(string name) => S(name) is "true" or "1" or "True";
+    public bool B(string name) => S(name) == "true";
 }
