@@ -323,6 +323,7 @@ public partial class MainWindow : Window
         }
         else if (IsVisible)
         {
+            SuspendHoverUntilPointerEntry();
             RestoreVisibleWindow();
         }
     }
