@@ -124,7 +124,10 @@ internal sealed class HoverVisibilityController
                 return;
             }
 
-            _state = HoverWindowState.Visible;
+            if (_state == HoverWindowState.Suspended)
+            {
+                _state = HoverWindowState.Visible;
+            }
             ResetCandidates();
         }
 

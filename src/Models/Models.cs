@@ -70,9 +70,10 @@ public sealed class RealExamDetail
         var sections = Sections();
         for (var i = 0; i < sections.Count; i++)
         {
+            // Ranges are 1-based, so a section starting at question n goes before index n - 1.
             // Adding i allows for the i intros already inserted ahead, which shift later positions
             // by one each; clamping keeps out-of-range section starts inside the list.
-            var position = Math.Clamp(sections[i].RangBegin + i, 0, questions.Count);
+            var position = Math.Clamp(sections[i].RangBegin - 1 + i, 0, questions.Count);
             questions.Insert(position, Question.CreateSectionIntro(sections[i], i));
         }
         return new QuestionModel { MaterialsList = MaterialsList, QuestionList = questions, UserExamId = UserExamLogId, Title = Name };

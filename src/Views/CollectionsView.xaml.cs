@@ -18,7 +18,8 @@ public partial class CollectionsView : UserControl, IStudyThemeAware
     private readonly ExamBank _bank;
     private bool _busy;
     /// <summary>
-    /// Incremented on unload so results of loads started before leave are thrown away.
+    /// Incremented on unload so results of loads started before leave are thrown away; the unload
+    /// also frees _busy, so a load on the next Loaded is not skipped for a discarded one.
     /// </summary>
     private int _pageVersion;
 
@@ -32,7 +33,11 @@ public partial class CollectionsView : UserControl, IStudyThemeAware
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs args) => await LoadAsync();
-    private void OnUnloaded(object sender, RoutedEventArgs args) => _pageVersion++;
+    private void OnUnloaded(object sender, RoutedEventArgs args)
+    {
+        _pageVersion++;
+        _busy = false;
+    }
     private void OnBackClick(object sender, RoutedEventArgs args) => _controller.ShowHome();
     private async void OnRefreshClick(object sender, RoutedEventArgs args) => await LoadAsync();
 
@@ -89,9 +94,8 @@ public partial class CollectionsView : UserControl, IStudyThemeAware
         }
         finally
         {
-            // Runs even when a stale result returned early, so the refresh button never stays
-            // disabled.
-            SetBusy(false);
+            // A stale result leaves the busy state to the load that the next Loaded started.
+            if (version == _pageVersion) SetBusy(false);
         }
     }
 
@@ -180,7 +184,7 @@ public partial class CollectionsView : UserControl, IStudyThemeAware
         }
         finally
         {
-            SetBusy(false);
+            if (version == _pageVersion) SetBusy(false);
         }
     }
 

@@ -486,8 +486,8 @@ document.documentElement.style.setProperty('--content-image-opacity', '{opacity}
           ? availableWidth
           : Math.min(naturalTargetWidth, availableWidth);
         if (isInlineFormula) {{
-          img.style.setProperty('width', `${{targetWidth}}px`, 'important');
-          img.style.setProperty('height', 'auto', 'important');
+          img.style.removeProperty('width');
+          img.style.removeProperty('height');
         }} else {{
           img.style.setProperty('width', `${{targetWidth}}px`, 'important');
           img.style.setProperty('height', 'auto', 'important');

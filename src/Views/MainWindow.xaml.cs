@@ -719,7 +719,8 @@ public partial class MainWindow : Window
                 // monitor's own offset.
                 Marshal.WriteInt32(lParam, 16, screen.WorkingArea.Left - screen.Bounds.Left);
                 Marshal.WriteInt32(lParam, 20, screen.WorkingArea.Top - screen.Bounds.Top);
-                handled = true;
+                // Left unhandled so the window's own handler still applies MinWidth and MinHeight
+                // as the minimum track size.
                 break;
             }
             case NativeMethods.WmSysCommand:

@@ -1296,6 +1296,13 @@ public partial class QuestionView : UserControl, IStudyThemeAware
                 _keyboardHostWindow.PreviewKeyDown += OnHostPreviewKeyDown;
             }
         }
+
+        // An unload cleared the cached visuals, so the current question is rendered again; an
+        // intro has no cached visuals and keeps its panel.
+        if (_activeQuestionVisuals is null && CurrentQuestion is { IsSectionIntro: false })
+        {
+            RenderCurrentQuestion();
+        }
     }
 
     private void OnQuestionViewUnloaded(object sender, RoutedEventArgs eventArgs)
@@ -1306,7 +1313,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             _keyboardHostWindow = null;
         }
         // Unloading disposes every cached browser view and clears the caches. A later load
-        // therefore rebuilds the visuals from empty.
+        // therefore rebuilds the visuals from empty in OnQuestionViewLoaded.
         foreach (var cachedView in _questionVisualCache.Values)
         {
             cachedView.HtmlView.Dispose();

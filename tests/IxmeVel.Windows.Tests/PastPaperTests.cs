@@ -13,7 +13,7 @@ public class PastPaperTests
         var detail = new RealExamDetail
         {
             QuestionList = Questions(4),
-            ExtraInfo = """[{"title":"A","rangBegin":0,"rangEnd":1},{"title":"B","rangBegin":2,"rangEnd":3},{"title":"C","rangBegin":9,"rangEnd":9}]""",
+            ExtraInfo = """[{"title":"A","rangBegin":1,"rangEnd":2},{"title":"B","rangBegin":3,"rangEnd":4},{"title":"C","rangBegin":10,"rangEnd":10}]""",
         };
 
         var list = detail.ToQuestionModel().QuestionList;
