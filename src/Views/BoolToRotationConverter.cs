@@ -7,7 +7,7 @@ namespace IxmeVel.Windows.Views;
 /// Turns a section's expanded flag into its chevron's angle: pointing up when expanded, down when
 /// collapsed.
 /// </summary>
-public sealed class IntToRotationConverter : IValueConverter
+public sealed class BoolToRotationConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is true ? 180.0 : 0.0;
 
