@@ -38,7 +38,7 @@ public sealed class SessionData
     public Dictionary<string, List<ExamBank>> ExamBankLists { get; set; } = new();
     public int PracticeType { get; set; } = 1;
     public int QuestionCount { get; set; } = 5;
-    public string TransparentInkColor { get; set; } = "#212636";
+    public string TransparentInkColor { get; set; } = AppTheme.DefaultTransparentInkColor;
     public double TransparentInkOpacity { get; set; } = 1.0;
     public bool AnswerCardCollapsed { get; set; } = true;
     public bool KeyboardAnswerEnabled { get; set; } = true;
@@ -321,10 +321,10 @@ public sealed class SessionStore
                        || original.Count != normalized.Count
                        || normalized.Any(pair => !original.TryGetValue(pair.Key, out var oldValue) || !string.Equals(oldValue, pair.Value, System.StringComparison.Ordinal));
         Data.QuestionShortcutBindings = normalized;
-        // Any stored version other than 1 is moved to 1 and forces a save.
-        if (Data.KeyboardAnswerSettingsVersion != 1)
+        // Any stored version other than SettingsVersion is moved to it and forces a save.
+        if (Data.KeyboardAnswerSettingsVersion != QuestionKeyboardShortcuts.SettingsVersion)
         {
-            Data.KeyboardAnswerSettingsVersion = 1;
+            Data.KeyboardAnswerSettingsVersion = QuestionKeyboardShortcuts.SettingsVersion;
             repaired = true;
         }
         return repaired;

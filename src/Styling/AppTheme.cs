@@ -86,7 +86,7 @@ public static class AppTheme
         SetBrush("HistoryTabSelectedBorderBrush", transparent ? TransparentColor(AppPalette.Primary, 0.22) : AppPalette.WithOpacity(AppPalette.Primary, 0.22));
         // TransparentForeground ignores its opacity argument, so in the see-through look every
         // foreground brush gets the same ink colour and ink opacity.
-        SetBrush("TitleBrush", transparent ? TransparentForeground(AppPalette.Title, 0.58) : AppPalette.Title);
+        SetBrush("TitleBrush", transparent ? TransparentForeground(AppPalette.Title, AppPalette.TransparentDarkTextOpacity) : AppPalette.Title);
         SetBrush("MaterialHandleBrush", transparent ? TransparentForeground(AppPalette.Title, 0.58) : AppPalette.WithOpacity(AppPalette.Secondary, 0.45));
         // These are called without checking transparent because TransparentForeground already
         // returns the plain palette colour when IsTransparent is false.
@@ -136,10 +136,10 @@ public static class AppTheme
         SetBrush("SelectedSegmentBorderBrush", transparent ? transparentPrimary : AppPalette.Clear);
         SetBrush("SelectionHoverBrush", transparent ? TransparentColor(AppPalette.Primary, 0.12) : AppPalette.WithOpacity(transparentPrimaryHover, 0.12));
         SetBrush("BankSelectorBorderBrush", transparent ? transparentPrimary : AppPalette.Clear);
-        SetBrush("HeaderToggleForegroundBrush", transparent ? HeaderColor(AppPalette.Title, 0.34) : AppPalette.Primary);
-        SetBrush("HeaderToggleHoverForegroundBrush", transparent ? HeaderColor(AppPalette.Title, 0.56) : AppPalette.Primary);
-        SetBrush("HeaderToggleBorderBrush", transparent ? HeaderColor(AppPalette.Secondary, 0.34) : AppPalette.Clear);
-        SetBrush("HeaderToggleHoverBorderBrush", transparent ? HeaderColor(AppPalette.Secondary, 0.56) : AppPalette.Clear);
+        SetBrush("HeaderToggleForegroundBrush", transparent ? HeaderColor(AppPalette.Title, AppPalette.TransparentHeaderIdle) : AppPalette.Primary);
+        SetBrush("HeaderToggleHoverForegroundBrush", transparent ? HeaderColor(AppPalette.Title, AppPalette.TransparentHeaderHover) : AppPalette.Primary);
+        SetBrush("HeaderToggleBorderBrush", transparent ? HeaderColor(AppPalette.Secondary, AppPalette.TransparentHeaderIdle) : AppPalette.Clear);
+        SetBrush("HeaderToggleHoverBorderBrush", transparent ? HeaderColor(AppPalette.Secondary, AppPalette.TransparentHeaderHover) : AppPalette.Clear);
         SetBrush("HeaderToggleBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.PrimaryLight);
         SetBrush("ChromeButtonHoverBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.WithOpacity(AppPalette.Black, 0.06));
         SetBrush("SwitchTrackOffBrush", transparent ? TransparentColor(AppPalette.Secondary, 0.18) : AppPalette.WithOpacity(AppPalette.Secondary, 0.22));
@@ -168,9 +168,9 @@ public static class AppTheme
         SetBrush("AnsweredQuestionBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.PrimaryLight);
         SetBrush("UnansweredQuestionBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.Background);
         SetBrush("QuestionNumberForegroundBrush", transparent ? TransparentForeground(AppPalette.Title, 0.30) : AppPalette.Title);
-        SetBrush("ReportGreenBrush", transparent ? TransparentForeground(AppPalette.Green, 0.32) : AppPalette.Green);
-        SetBrush("ReportRedBrush", transparent ? TransparentForeground(AppPalette.Red, 0.18) : AppPalette.WithOpacity(AppPalette.Red, 0.72));
-        SetBrush("ReportAnswerGreenBrush", transparent ? TransparentForeground(AppPalette.Green, 0.20) : AppPalette.Green);
+        SetBrush("ReportGreenBrush", transparent ? TransparentForeground(AppPalette.Green, AppPalette.ReportGreenOpacity) : AppPalette.Green);
+        SetBrush("ReportRedBrush", transparent ? TransparentForeground(AppPalette.Red, AppPalette.ReportRedOpacity) : AppPalette.WithOpacity(AppPalette.Red, AppPalette.ReportRedNormalOpacity));
+        SetBrush("ReportAnswerGreenBrush", transparent ? TransparentForeground(AppPalette.Green, AppPalette.ReportAnswerGreenOpacity) : AppPalette.Green);
         SetBrush("AnswerStatusBackgroundBrush", transparent ? TransparentColor(AppPalette.Title, 0.14) : AppPalette.Clear);
         SetBrush("AnswerStatusBorderBrush", transparent ? TransparentColor(AppPalette.Title, 0.55) : AppPalette.Clear);
         SetBrush("AnswerStatusForegroundBrush", transparent ? TransparentForeground(AppPalette.Title) : AppPalette.White);
@@ -181,8 +181,8 @@ public static class AppTheme
         SetBrush("ReportNeutralBackgroundBrush", transparent ? TransparentColor(AppPalette.Background, 0.12) : AppPalette.Background);
         SetBrush("ReportUnansweredStatBackgroundBrush", transparent ? TransparentColor(AppPalette.Secondary, 0.05) : AppPalette.WithOpacity(AppPalette.Secondary, 0.05));
         SetBrush("RateTrackBrush", transparent ? TransparentColor(AppPalette.Secondary, 0.12) : AppPalette.Background);
-        SetBrush("AnalysisGreenBrush", transparent ? TransparentForeground(AppPalette.Green, 0.42) : AppPalette.Green);
-        SetBrush("AnalysisRedBrush", transparent ? TransparentForeground(AppPalette.Red, 0.42) : AppPalette.Red);
+        SetBrush("AnalysisGreenBrush", transparent ? TransparentForeground(AppPalette.Green, AppPalette.AnalysisGreenOpacity) : AppPalette.Green);
+        SetBrush("AnalysisRedBrush", transparent ? TransparentForeground(AppPalette.Red, AppPalette.AnalysisRedOpacity) : AppPalette.Red);
         SetBrush("AnalysisCorrectCircleBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.Green);
         SetBrush("AnalysisWrongCircleBackgroundBrush", transparent ? AppPalette.Clear : AppPalette.Red);
         SetBrush("AnalysisCorrectCircleBorderBrush", transparent ? TransparentColor(AppPalette.Green, 0.378) : AppPalette.Green);

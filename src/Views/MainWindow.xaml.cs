@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         var key = eventArgs.Key == Key.System ? eventArgs.SystemKey : eventArgs.Key;
         if (key is Key.D0 or Key.NumPad0)
         {
-            SetUiScale(1.0);
+            SetUiScale(SessionStore.NeutralUiScale);
             eventArgs.Handled = true;
             return;
         }
@@ -476,10 +476,9 @@ public partial class MainWindow : Window
     private void ShowZoomFeedback(double scale)
     {
         ZoomPercentText.Text = $"{Math.Round(scale * 100):0}%";
-        // The buttons are disabled at the 0.5 and 1.5 limits. These match the clamp range
-        // NormalizeUiScale is expected to apply.
-        ZoomOutButton.IsEnabled = scale > 0.5;
-        ZoomInButton.IsEnabled = scale < 1.5;
+        // The buttons are disabled at the limits of the clamp range NormalizeUiScale applies.
+        ZoomOutButton.IsEnabled = scale > SessionStore.MinimumUiScale;
+        ZoomInButton.IsEnabled = scale < SessionStore.MaximumUiScale;
         ZoomFeedbackOverlay.Visibility = Visibility.Visible;
         // The mask is deferred until after layout, so the dialog's bounds are measured once it is
         // visible.
@@ -544,7 +543,7 @@ public partial class MainWindow : Window
 
     private void OnZoomResetClick(object sender, RoutedEventArgs eventArgs)
     {
-        SetUiScale(1.0);
+        SetUiScale(SessionStore.NeutralUiScale);
     }
 
     private void OnZoomFeedbackMouseDown(object sender, MouseButtonEventArgs eventArgs)
@@ -727,7 +726,7 @@ public partial class MainWindow : Window
             {
                 // The low four bits of the SC_* value are used by the system, so they are masked
                 // off before comparing. For example, 0xF012 becomes 0xF010.
-                var command = (int)(wParam.ToInt64() & 0xFFF0);
+                var command = (int)(wParam.ToInt64() & NativeConstants.SystemCommandMask);
                 // While hover auto-hide has the window hidden, a taskbar minimize or restore
                 // brings it back instead. This stops Windows from minimizing a window the user
                 // cannot see.
@@ -822,10 +821,10 @@ public partial class MainWindow : Window
 
         var handle = new WindowInteropHelper(this).Handle;
         NativeMethods.ReleaseCapture();
-        // 17 is the HTBOTTOMRIGHT hit-test code. Sending it as a non-client press lets the system
+        // HitTestBottomRight is the HTBOTTOMRIGHT hit-test code. Sending it as a non-client press lets the system
         // run a native resize from the grip. The mouse capture is released first, or the system
         // would not take over the drag.
-        NativeMethods.SendMessage(handle, NativeMethods.WmNcLButtonDown, 17, 0);
+        NativeMethods.SendMessage(handle, NativeMethods.WmNcLButtonDown, NativeConstants.HitTestBottomRight, 0);
         eventArgs.Handled = true;
     }
 
@@ -983,7 +982,7 @@ public partial class MainWindow : Window
     {
         // Reset restores the default ink colour and full opacity and saves at once, skipping the
         // debounce.
-        AppTheme.TryParseTransparentInkColor("#212636", out Color defaultColor);
+        AppTheme.TryParseTransparentInkColor(AppTheme.DefaultTransparentInkColor, out Color defaultColor);
         if (_appController != null)
         {
             _appController.SessionStore.Data.TransparentInkOpacity = 1;
@@ -1132,7 +1131,7 @@ public partial class MainWindow : Window
         UpdateHoverHideButton();
 
         var transparentInkColor = _appController?.SessionStore.Data.TransparentInkColor
-            ?? "#212636";
+            ?? AppTheme.DefaultTransparentInkColor;
         var transparentInkOpacity = _appController?.SessionStore.Data.TransparentInkOpacity
             ?? 1;
         AppTheme.Apply(

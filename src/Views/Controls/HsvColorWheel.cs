@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using IxmeVel.Windows.Styling;
 
 namespace IxmeVel.Windows.Views.Controls;
 
@@ -12,7 +13,7 @@ namespace IxmeVel.Windows.Views.Controls;
 public sealed class HsvColorWheel : FrameworkElement
 {
     /// <summary>
-    /// The default matches AppPalette.Title, and the property binds two-way unless told otherwise.
+    /// The default is AppPalette.Title, and the property binds two-way unless told otherwise.
     /// </summary>
     public static readonly DependencyProperty SelectedColorProperty =
         DependencyProperty.Register(
@@ -20,7 +21,7 @@ public sealed class HsvColorWheel : FrameworkElement
             typeof(Color),
             typeof(HsvColorWheel),
             new FrameworkPropertyMetadata(
-                Color.FromRgb(33, 38, 54),
+                AppPalette.Title,
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                 OnSelectedColorChanged));
 
