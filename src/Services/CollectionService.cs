@@ -60,8 +60,8 @@ public sealed class CollectionService
     public bool IsCollected(string bank, Question question)
         => _states.TryGetValue((bank, question.Id), out var value) ? value.Value : question.IsCollect;
 
-    public bool IsPending(string bank, string question)
-        => _requests.ContainsKey((bank, question));
+    public bool IsPending(string bank, string questionId)
+        => _requests.ContainsKey((bank, questionId));
 
     public async Task<string?> ToggleAsync(string bank, Question question)
     {

@@ -105,12 +105,12 @@ internal sealed class EcdhResponseSecurity
                     throw new CryptographicException("握手响应缺少密钥参数");
 
                 var serverPoint = DecodeUncompressedPoint(Convert.FromBase64String(serverKey));
-                using var serverKeyParameters = ECDiffieHellman.Create(new ECParameters
+                using var serverEcdh = ECDiffieHellman.Create(new ECParameters
                 {
                     Curve = ECCurve.NamedCurves.nistP256,
                     Q = serverPoint,
                 });
-                var shared = NormalizeSharedSecret(clientKey.DeriveRawSecretAgreement(serverKeyParameters.PublicKey));
+                var shared = NormalizeSharedSecret(clientKey.DeriveRawSecretAgreement(serverEcdh.PublicKey));
                 var aesKey = HKDF.DeriveKey(
                     HashAlgorithmName.SHA256,
                     shared,

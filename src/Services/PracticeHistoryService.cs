@@ -43,7 +43,7 @@ public sealed class PracticeHistoryService(SessionStore sessions, ApiClient api)
             var result = await api.PostAsync<List<PracticeHistoryRecord>>("/userExam/getUserExamLogList", new { examBankId = context.Bank, currentPage = current, pageSize = 10, examType = (int)tab }, context.Bank, true, true);
             if (generation != _generation || !IsCurrent(context)) return;
             var merged = refresh ? [] : page.Records.ToList();
-            foreach (var item in result.Where(item => !string.IsNullOrWhiteSpace(item.Id))) { var existing = merged.FindIndex(existing => existing.Id == item.Id); if (existing >= 0) merged[existing] = item; else merged.Add(item); }
+            foreach (var item in result.Where(item => !string.IsNullOrWhiteSpace(item.Id))) { var existingIndex = merged.FindIndex(existing => existing.Id == item.Id); if (existingIndex >= 0) merged[existingIndex] = item; else merged.Add(item); }
             page.Records = merged.OrderByDescending(item => item.BeginTimestamp).ToList();
             page.NextPage = current + 1; page.HasLoaded = true; page.HasMore = result.Count > 0;
         }

@@ -376,11 +376,11 @@ public partial class AnalysisView : UserControl, IStudyThemeAware
         // The extent minus the spacer is the real bottom of the material content. The spacer adds
         // just enough blank space that the target offset stays reachable at the current panel
         // height.
-        var componentBottom = Math.Max(0, MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
+        var contentBottom = Math.Max(0, MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
         var targetOffset = _pendingMaterialOffset ?? MaterialScroller.VerticalOffset;
         // Example: an offset of 300 with a 276 px panel over content ending at 450 needs a 126 px
         // spacer. Without it, the ScrollViewer would clamp the offset and lose the reader's place.
-        MaterialBottomSpacer.Height = Math.Max(0, targetOffset + materialHeight - componentBottom);
+        MaterialBottomSpacer.Height = Math.Max(0, targetOffset + materialHeight - contentBottom);
         MaterialScroller.Visibility = Visibility.Visible;
         MaterialScroller.Height = materialHeight;
         MaterialHandle.Visibility = Visibility.Visible;
@@ -466,8 +466,8 @@ public partial class AnalysisView : UserControl, IStudyThemeAware
     private void OnMaterialUserScroll(object sender, MouseWheelEventArgs eventArgs)
     {
         _pendingMaterialOffset = null;
-        var componentBottom = Math.Max(0, MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
-        var bottomOffset = Math.Max(Math.Max(0, componentBottom - MaterialScroller.ViewportHeight), MaterialScroller.VerticalOffset);
+        var contentBottom = Math.Max(0, MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
+        var bottomOffset = Math.Max(Math.Max(0, contentBottom - MaterialScroller.ViewportHeight), MaterialScroller.VerticalOffset);
         var nextOffset = Math.Clamp(MaterialScroller.VerticalOffset - eventArgs.Delta, 0, bottomOffset);
         MaterialScroller.ScrollToVerticalOffset(nextOffset);
         eventArgs.Handled = true;

@@ -1167,7 +1167,7 @@ public partial class HomeView : UserControl, IStudyThemeAware
         }
     }
 
-    private MenuExpansionState CreateExpansion(string parent, int type, string id, bool initial) => new(_controller.SessionStore, CurrentExamBankId, EffectivePracticeType, parent, type, id, initial);
+    private MenuExpansionState CreateExpansion(string parent, int questionType, string id, bool initial) => new(_controller.SessionStore, CurrentExamBankId, EffectivePracticeType, parent, questionType, id, initial);
 
     private void InitializeMenuExpansion(CardMenu menu, string parent)
     {

@@ -295,12 +295,12 @@ namespace IxmeVel.Windows.Views
             var textColor = JsonSerializer.Serialize(TextColor);
             var accentColor = JsonSerializer.Serialize(AccentColor);
             var borderColor = JsonSerializer.Serialize(BorderColor);
-            var codeColor = JsonSerializer.Serialize(CodeBackgroundColor);
+            var codeBackgroundColor = JsonSerializer.Serialize(CodeBackgroundColor);
             var opacity = Math.Clamp(ImageOpacity, 0, 1).ToString("0.##", CultureInfo.InvariantCulture);
             var script = $@"document.documentElement.style.setProperty('--content-text-color', {textColor});
 document.documentElement.style.setProperty('--content-accent-color', {accentColor});
 document.documentElement.style.setProperty('--content-border-color', {borderColor});
-document.documentElement.style.setProperty('--content-code-background', {codeColor});
+document.documentElement.style.setProperty('--content-code-background', {codeBackgroundColor});
 document.documentElement.style.setProperty('--content-image-opacity', '{opacity}');";
             try
             {

@@ -234,16 +234,16 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             0,
             Math.Max(availableHeight - minPanelHeight, 0));
         var panelHeight = availableHeight - materialHeight;
-        // The spacer height is taken out so the maximum offset reflects only the real content. The
+        // The spacer height is taken out so the content bottom reflects only the real content. The
         // spacer then grows just enough that the target offset stays reachable while the content
         // has not reached full height yet.
-        var maxMaterialOffset = Math.Max(
+        var contentBottom = Math.Max(
             0,
             MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
         var targetMaterialOffset = _pendingMaterialOffset ?? MaterialScroller.VerticalOffset;
         MaterialBottomSpacer.Height = Math.Max(
             0,
-            targetMaterialOffset + materialHeight - maxMaterialOffset);
+            targetMaterialOffset + materialHeight - contentBottom);
         MaterialScroller.Visibility = Visibility.Visible;
         MaterialScroller.Height = materialHeight;
         MaterialHandle.Visibility = Visibility.Visible;
@@ -317,14 +317,14 @@ public partial class QuestionView : UserControl, IStudyThemeAware
         // Any user wheel input cancels a pending restore, so the content does not snap back after
         // the user has scrolled.
         _pendingMaterialOffset = null;
-        var maxOffset = Math.Max(
+        var contentBottom = Math.Max(
             0,
             MaterialScroller.ExtentHeight - MaterialBottomSpacer.ActualHeight);
         // The wheel is handled here so it cannot scroll into the bottom spacer. An offset that
         // already sits inside the spacer is kept as the upper limit, so the view does not jump
         // back.
         var currentMaximum = Math.Max(
-            Math.Max(0, maxOffset - MaterialScroller.ViewportHeight),
+            Math.Max(0, contentBottom - MaterialScroller.ViewportHeight),
             MaterialScroller.VerticalOffset);
         MaterialScroller.ScrollToVerticalOffset(Math.Clamp(
             MaterialScroller.VerticalOffset - eventArgs.Delta,
@@ -1168,7 +1168,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
     private void RenderAnswerCard()
     {
         AnswerGrid.Children.Clear();
-        var answeredQuestionIndex = 0;
+        var questionNumber = 0;
         for (var index = 0; index < _session.Model.QuestionList.Count; index++)
         {
             var targetIndex = index;
@@ -1180,7 +1180,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
 
             // The card numbers only answerable questions, so the labels skip section intros.
             // Example: intro, q, q are labelled 1 and 2.
-            answeredQuestionIndex++;
+            questionNumber++;
             // A type 3 question has no stored answer, so it counts as answered once its analysis
             // has been revealed.
             var answered = !string.IsNullOrWhiteSpace(_session.Answers.GetValueOrDefault(question.Id, ""))
@@ -1200,7 +1200,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
                 CornerRadius = new CornerRadius(16),
                 Child = new TextBlock
                 {
-                    Text = answeredQuestionIndex.ToString(),
+                    Text = questionNumber.ToString(),
                     Foreground = current ? AppTheme.Brush("CurrentQuestionForegroundBrush") : AppTheme.Brush("QuestionNumberForegroundBrush"),
                     FontSize = 12,
                     FontWeight = FontWeights.SemiBold,
