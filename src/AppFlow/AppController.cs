@@ -447,7 +447,7 @@ public sealed class AppController
             session.UseTimes.GetValueOrDefault(question.Id))).ToList();
         var unanswered = judged.Count(question => string.IsNullOrWhiteSpace(question.UserAnswer));
         var right = judged.Count(question => question.IsCorrect(question.UserAnswer));
-        var report = new HistoryReport
+        return new HistoryReport
         {
             RightNum = right,
             WrongNum = judged.Count - right - unanswered,
@@ -460,7 +460,6 @@ public sealed class AppController
             MaterialsList = session.Model.MaterialsList,
             QuestionList = judged
         };
-        return report;
     }
 
     public void Logout()

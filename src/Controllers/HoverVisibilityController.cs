@@ -159,8 +159,7 @@ internal sealed class HoverVisibilityController
                 case HoverWindowState.Hidden:
                     // While hidden, the reveal test uses the on-screen target rectangle, since the
                     // window itself sits off-screen.
-                    var revealRect = _geometry.TargetRect;
-                    if (!revealRect.Contains(cursor))
+                    if (!_geometry.TargetRect.Contains(cursor))
                     {
                         _showCandidateSince = null;
                         return;
@@ -196,8 +195,7 @@ internal sealed class HoverVisibilityController
 
             // While visible, the hide test uses the effective rectangle; re-entering it cancels a
             // pending hide.
-            var rect = _geometry.EffectiveRect;
-            if (rect.Contains(cursor))
+            if (_geometry.EffectiveRect.Contains(cursor))
             {
                 _hideCandidateSince = null;
                 return;

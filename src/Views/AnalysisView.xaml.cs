@@ -231,7 +231,7 @@ public partial class AnalysisView : UserControl, IStudyThemeAware
         UserAnswerText.Foreground = question.IsCorrect(question.UserAnswer)
             ? AppTheme.Brush("AnalysisGreenBrush")
             : AppTheme.Brush("AnalysisRedBrush");
-        AnalysisHtmlView.Html = string.IsNullOrWhiteSpace(question.Analysis) ? "<p>暂无解析</p>" : question.Analysis!;
+        AnalysisHtmlView.Html = string.IsNullOrWhiteSpace(question.Analysis) ? "<p>暂无解析</p>" : question.Analysis;
         RenderMaterial(question);
         RenderOptions(question);
         RenderNavigator();

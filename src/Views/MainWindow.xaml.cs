@@ -999,8 +999,7 @@ public partial class MainWindow : Window
         }
 
         // Only RGB is stored. Alpha is kept separately as TransparentInkOpacity.
-        var normalized = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
-        _appController.SessionStore.Data.TransparentInkColor = normalized;
+        _appController.SessionStore.Data.TransparentInkColor = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
         SynchronizeTransparentColorControls(color);
         ApplyStudyTheme();
         if (saveImmediately)

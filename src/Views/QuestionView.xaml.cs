@@ -507,7 +507,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
         if (cachedVisuals.RenderedOptionsSignature != optionsSignature)
         {
             OptionsPanel.Children.Clear();
-            if (Equals(question.QuestionType, 3))
+            if (question.QuestionType == 3)
             {
                 RenderAnswerQuestion(question);
             }
@@ -839,7 +839,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             return;
         }
 
-        if (Equals(question.QuestionType, 3))
+        if (question.QuestionType == 3)
         {
             return;
         }
@@ -852,7 +852,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             return;
         }
 
-        if (Equals(question.QuestionType, 2))
+        if (question.QuestionType == 2)
         {
             var selected = AnswerSet(_session.Answers.GetValueOrDefault(question.Id, ""));
             // HashSet.Add returns false for a letter that is already selected, so a second click
@@ -909,12 +909,12 @@ public partial class QuestionView : UserControl, IStudyThemeAware
 
         // Single-choice questions have no confirm step, because choosing an option already acts.
         // Only the reveal/advance path above applies to them.
-        if (Equals(question.QuestionType, 1))
+        if (question.QuestionType == 1)
         {
             return;
         }
 
-        if (Equals(question.QuestionType, 2))
+        if (question.QuestionType == 2)
         {
             var selected = AnswerSet(_session.Answers.GetValueOrDefault(question.Id, ""));
             if (selected.Count == 0)
@@ -1078,7 +1078,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
         };
         if (AppTheme.IsTransparent)
         {
-            var marker = new Path
+            panel.Children.Add(new Path
             {
                 Width = 12,
                 Height = 12,
@@ -1091,8 +1091,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
                 StrokeEndLineCap = PenLineCap.Round,
                 StrokeLineJoin = PenLineJoin.Round,
                 VerticalAlignment = VerticalAlignment.Center
-            };
-            panel.Children.Add(marker);
+            });
         }
         panel.Children.Add(new TextBlock
         {
@@ -1116,8 +1115,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
 
     private static double CurrentAnalysisImageOpacity(Question question)
     {
-        var isAnswerQuestion = Equals(question.QuestionType, 3);
-        if (!isAnswerQuestion)
+        if (question.QuestionType != 3)
         {
             return QuestionImageOpacity;
         }
@@ -1129,7 +1127,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
 
     private static Button CreateFlowButton(string content)
     {
-        var button = new Button
+        return new Button
         {
             Content = content,
             Height = 44,
@@ -1139,7 +1137,6 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             Cursor = System.Windows.Input.Cursors.Hand,
             Style = (Style)Application.Current.FindResource("PrimaryButton")
         };
-        return button;
     }
 
     private void RenderReviewResult(Question question)
@@ -1151,7 +1148,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             return;
         }
 
-        if (Equals(question.QuestionType, 3))
+        if (question.QuestionType == 3)
         {
             ReviewAnswerText.Visibility = Visibility.Collapsed;
         }
@@ -1184,7 +1181,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             // A type 3 question has no stored answer, so it counts as answered once its analysis
             // has been revealed.
             var answered = !string.IsNullOrWhiteSpace(_session.Answers.GetValueOrDefault(question.Id, ""))
-                || (Equals(question.QuestionType, 3) && _revealedQuestionIds.Contains(question.Id));
+                || (question.QuestionType == 3 && _revealedQuestionIds.Contains(question.Id));
             var current = index == _currentIndex;
             var border = new Border
             {
@@ -1228,7 +1225,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
         var sourceQuestions = AnswerableQuestions;
         var answeredCount = sourceQuestions.Count(question =>
             !string.IsNullOrWhiteSpace(_session.Answers.GetValueOrDefault(question.Id, ""))
-            || (Equals(question.QuestionType, 3) && _revealedQuestionIds.Contains(question.Id)));
+            || (question.QuestionType == 3 && _revealedQuestionIds.Contains(question.Id)));
         AnsweredText.Text = $"已答 {answeredCount} / {sourceQuestions.Count}";
     }
 
@@ -1485,7 +1482,7 @@ public partial class QuestionView : UserControl, IStudyThemeAware
             // Type 3 questions need no stored answer, so they never count as unanswered.
             var unanswered = _session.Model.QuestionList.Count(question =>
                     !question.IsSectionIntro
-                    && !Equals(question.QuestionType, 3)
+                    && question.QuestionType != 3
                     && string.IsNullOrWhiteSpace(_session.Answers.GetValueOrDefault(question.Id, "")));
             if (unanswered > 0 && !await ConfirmSubmissionAsync(unanswered))
             {

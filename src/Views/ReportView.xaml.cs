@@ -198,8 +198,7 @@ public partial class ReportView : UserControl, IStudyThemeAware
             var date = timestamp > 10000000000
                 ? DateTimeOffset.FromUnixTimeMilliseconds(timestamp)
                 : DateTimeOffset.FromUnixTimeSeconds(timestamp);
-            var local = date.ToLocalTime();
-            return local.ToString("yyyy-MM-dd HH:mm");
+            return date.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
         }
         catch
         {
