@@ -36,7 +36,7 @@ public sealed class ApiException : Exception
     public bool IsMembershipDenied { get; }
 }
 
-public sealed partial class ApiClient
+public sealed class ApiClient
 {
     /// <summary>
     /// Error codes the service answers with: no valid login, no membership for the content, and an

@@ -821,9 +821,9 @@ public partial class MainWindow : Window
 
         var handle = new WindowInteropHelper(this).Handle;
         NativeMethods.ReleaseCapture();
-        // HitTestBottomRight is the HTBOTTOMRIGHT hit-test code. Sending it as a non-client press lets the system
-        // run a native resize from the grip. The mouse capture is released first, or the system
-        // would not take over the drag.
+        // HitTestBottomRight is the HTBOTTOMRIGHT hit-test code. Sending it as a non-client press
+        // lets the system run a native resize from the grip. The mouse capture is released first,
+        // or the system would not take over the drag.
         NativeMethods.SendMessage(handle, NativeMethods.WmNcLButtonDown, NativeConstants.HitTestBottomRight, 0);
         eventArgs.Handled = true;
     }
